@@ -42,7 +42,7 @@ public static class AgentControl
     {
         LanAccess.Error = null;
         if (enabled && elevate)
-            LanAccess.Error = LanAccess.AddFirewallRule(elevate: false);
+            LanAccess.Error = LanAccess.AddFirewallRule();
 
         // A restart is needed when either the stored setting or the live listener state differs
         // from the request.

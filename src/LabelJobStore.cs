@@ -30,7 +30,7 @@ public sealed class LabelJobStore
     /// <summary>
     /// One shared error that Cancel and Resume return for an id that is not in the jobs map.
     /// </summary>
-    private static readonly LabelError NotFound = new(404, "LABEL_JOB_NOT_FOUND",
+    internal static readonly LabelError NotFound = new(404, "LABEL_JOB_NOT_FOUND",
         "Không có job này (agent chỉ giữ 7 ngày).");
 
     /// <summary>
@@ -703,6 +703,19 @@ public sealed class LabelJobStore
     }
 
     /// <summary>
+    /// Only image mode gets a header; cpcl gets an empty one. Other modes send the stored page
+    /// bytes unchanged, so they get null.
+    /// </summary>
+    public static string? Header(LabelPrintRequest request, int defaultDirection) => request.Mode == "image"
+        ? request.Language switch
+        {
+            "zpl" => LabelZpl.Header(request),
+            "cpcl" => "",
+            _ => LabelTspl.Header(request, defaultDirection)
+        }
+        : null;
+
+    /// <summary>
     /// Drains one job onto the printer. Cancellation is checked only BETWEEN tems: raw sends are synchronous,
     /// so there is no way to abort one mid-flight, and a request that stops queueing more is the honest promise.
     /// Each finished tem is persisted, so losing power loses at most the tem that was printing — and that tem is
@@ -785,7 +798,7 @@ public sealed class LabelJobStore
                 // entries to the source.
                 var one = scaled[it.Seq - 1];
                 // Falls back to a single copy when no page carries the item's Seq.
-                int copies = request.Pages.Any(p => p.Seq == it.Seq) ? request.Pages[it.Seq - 1].Copies ?? request.Copies : 1;
+                int copies = it.Seq - 1 < request.Pages.Count ? request.Pages[it.Seq - 1].Copies ?? request.Copies : 1;
                 return Enumerable.Repeat(one, copies);
             }).ToList();
             // The virtual printer already owns layout, so nothing extra runs on top of it.
@@ -827,16 +840,7 @@ public sealed class LabelJobStore
             return;
         }
 
-        // Only image mode gets a header; cpcl gets an empty one. Other modes send the stored page
-        // bytes unchanged.
-        string? header = request.Mode == "image"
-            ? request.Language switch
-            {
-                "zpl" => LabelZpl.Header(request),
-                "cpcl" => "",
-                _ => LabelTspl.Header(request, defaultDirection)
-            }
-            : null;
+        string? header = Header(request, defaultDirection);
 
         foreach (var item in Waiting())
         {

@@ -9,12 +9,8 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Win32.SafeHandles;
-using static PrintAgent.Safe;
-using static PrintAgent.Log;
 
 namespace PrintAgent;
-
-public enum LabelJobTag { Network, Local }
 
 public sealed class LabelJob
 {

@@ -156,7 +156,7 @@ public static class LabelRenderer
         return h;
     }
 
-    private static Font FontFor(Block style, string family, float scale, int dpi)
+    internal static Font FontFor(Block style, string family, float scale, int dpi)
     {
         // style.FontSize là cỡ CSS (96 px/inch): đổi ra chấm máy in.
         var fs = (style.Bold ? FontStyle.Bold : FontStyle.Regular) | (style.Italic ? FontStyle.Italic : FontStyle.Regular)
@@ -171,7 +171,7 @@ public static class LabelRenderer
     /// GenericTypographic drops the default format's extra padding; any Align other than center or
     /// right, in any letter case, falls back to left.
     /// </summary>
-    private static StringFormat FormatFor(Block style) => new(StringFormat.GenericTypographic)
+    internal static StringFormat FormatFor(Block style) => new(StringFormat.GenericTypographic)
     {
         Alignment = style.Align.ToLowerInvariant() switch { "center" => StringAlignment.Center, "right" => StringAlignment.Far, _ => StringAlignment.Near },
         Trimming = StringTrimming.EllipsisCharacter,

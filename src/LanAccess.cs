@@ -285,7 +285,7 @@ public static class LanAccess
     public static string Program => Environment.ProcessPath ?? "PrintAgent.exe";
 
     // Runs a console tool hidden and returns its exit code and standard output.
-    static (int Code, string Out) Run(string file, string args)
+    internal static (int Code, string Out) Run(string file, string args)
     {
         try
         {

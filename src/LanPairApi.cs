@@ -80,25 +80,14 @@ public static class LanPairApi
             return;
         }
 
-        if (origin.Length > 0)
-        {
-            // The exact origin is echoed rather than a wildcard, and Vary: Origin keeps cached
-            // responses separate per origin; the private-network header answers browser preflights
-            // from pages that reach a LAN address.
-            ctx.Response.Headers.AccessControlAllowOrigin = origin;
-            ctx.Response.Headers.Vary = "Origin";
-            ctx.Response.Headers.AccessControlAllowHeaders =
-                "Content-Type, Authorization, X-VelveRia-Pair, X-VelveRia-Device";
-            ctx.Response.Headers.AccessControlAllowMethods = "GET, POST, OPTIONS";
-            ctx.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
-        }
+        if (origin.Length > 0) Cors(ctx, origin);
 
         // Preflights end here with 204 once the CORS headers are set, so they never reach the
         // lockout or the code checks and never count as failures.
         if (HttpMethods.IsOptions(ctx.Request.Method)) { ctx.Response.StatusCode = StatusCodes.Status204NoContent; return; }
 
         var route = LanGuard.Classify(ctx.Request.Method, ctx.Request.Path.Value ?? "/");
-        if (route is LanRoute.Forbidden or LanRoute.Operation)
+        if (route is LanRoute.Admin or LanRoute.Denied)
         {
             await Write(ctx, StatusCodes.Status403Forbidden, "LAN_FORBIDDEN",
                 "Chức năng này chỉ dùng trên chính máy tính chạy công cụ in.");
@@ -180,6 +169,20 @@ public static class LanPairApi
 
         LanAccess.RecordSuccess(peer);
         await next();
+    }
+
+    /// <summary>CORS headers for an allowed origin; the shop PC's own gate sends the same.</summary>
+    internal static void Cors(HttpContext ctx, string origin)
+    {
+        // The exact origin is echoed rather than a wildcard, and Vary: Origin keeps cached
+        // responses separate per origin; the private-network header answers browser preflights
+        // from pages that reach a LAN address.
+        ctx.Response.Headers.AccessControlAllowOrigin = origin;
+        ctx.Response.Headers.Vary = "Origin";
+        ctx.Response.Headers.AccessControlAllowHeaders =
+            "Content-Type, Authorization, X-VelveRia-Pair, X-VelveRia-Device";
+        ctx.Response.Headers.AccessControlAllowMethods = "GET, POST, OPTIONS";
+        ctx.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
     }
 
     /// <summary>Only the operator's own browser on this PC may manage the device list.</summary>

@@ -166,6 +166,10 @@ public static class ReceiptRaster
             graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
             graphics.PixelOffsetMode = PixelOffsetMode.Half;
             var area = e.PageSettings.PrintableArea;
+            // Printing through libgdiplus reports no printable area and takes page units as points
+            // rather than hundredths of an inch.
+            if (area.IsEmpty) area = e.PageBounds;
+            if (!OperatingSystem.IsWindows()) graphics.ScaleTransform(0.72f, 0.72f);
             // Stay within the printer's printable width.
             var scale = Math.Min(area.Width, dots * 100f / Dpi);
             // Positive offset moves right, negative moves left.

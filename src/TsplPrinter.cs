@@ -22,7 +22,7 @@ public static class TsplPrinter
             || bill.LabelDensity < 0 || bill.LabelDensity > 15
             || bill.LabelSpeed is < 1 or > 6)
             throw new NotPrintedException("Thông số máy in tem không hợp lệ (cổng, GAP 0–10, DENSITY 0–15, SPEED 1–6)",
-                errorCode: LabelItemCode.PrinterUnavailable);
+                code: LabelItemCode.PrinterUnavailable);
         var (width, height) = LabelRenderer.SizeMm(bill.BlocksJson?.PaperSize);
         using var rendered = LabelRenderer.Render(bill, config["Agent:Font"], 203);
         var bitmap = LabelRenderer.ToTsplBits(rendered.Bitmap);
@@ -52,7 +52,7 @@ public static class TsplPrinter
         if (!IPAddress.TryParse(bill.LabelPrinterIp, out var address)
             || address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork
             || IPAddress.IsLoopback(address))
-            throw new NotPrintedException("IP máy in tem không hợp lệ", errorCode: LabelItemCode.PrinterUnavailable);
+            throw new NotPrintedException("IP máy in tem không hợp lệ", code: LabelItemCode.PrinterUnavailable);
         SendLan(address, bill.LabelPrinterPort, Commands(bill, config));
     }
 
@@ -65,7 +65,7 @@ public static class TsplPrinter
             // throws; a failed connect shows up as an AggregateException from Wait and is wrapped
             // below.
             if (!client.ConnectAsync(address, port).Wait(TimeSpan.FromSeconds(5)))
-                throw new NotPrintedException($"Không kết nối được máy in tem {address}:{port}", errorCode: LabelItemCode.PrinterUnavailable);
+                throw new NotPrintedException($"Không kết nối được máy in tem {address}:{port}", code: LabelItemCode.PrinterUnavailable);
         }
         catch (AggregateException exception)
         {
@@ -79,7 +79,7 @@ public static class TsplPrinter
     }
 
     public static void PrintUsb(BillRequest bill, string printer, IConfiguration config) =>
-        RawPrinter.Send(printer, Commands(bill, config), "POS Mobile tem ly");
+        LabelRawPrinter.Send(printer, Commands(bill, config), "POS Mobile tem ly", SpoolWatchOptions.Default, CancellationToken.None);
 
     /// <summary>
     /// A blank name or a PDF printer always uses the GDI path; an explicit mode of "tspl" or "gdi"
