@@ -71,6 +71,9 @@ class Shop(BaseHTTPRequestHandler):
             return self.answer(200, {"success": True, "data": "data:image/png;base64," + base64.b64encode(png(items)).decode()})
         self.answer(404, {"success": False})
 
+    def log_message(self, *args):
+        pass
+
     def answer(self, status, body):
         data = b"" if body is None else json.dumps(body, ensure_ascii=False).encode()
         self.send_response(status)
