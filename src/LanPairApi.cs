@@ -186,7 +186,7 @@ public static class LanPairApi
     }
 
     /// <summary>Only the operator's own browser on this PC may manage the device list.</summary>
-    static bool IsLocal(HttpContext ctx)
+    internal static bool IsLocal(HttpContext ctx)
     {
         var a = ctx.Connection.RemoteIpAddress;
         return a != null && System.Net.IPAddress.IsLoopback(a.IsIPv4MappedToIPv6 ? a.MapToIPv4() : a);

@@ -65,9 +65,8 @@ public static class Program
         var origins = config.GetSection("Agent:AllowedOrigins").Get<string[]>() ?? [];
         app.Use(async (ctx, next) =>
         {
-            var peer = ctx.Connection.RemoteIpAddress;
             // Every peer but this PC itself goes through the pairing guard.
-            if (peer is null || !IPAddress.IsLoopback(peer.IsIPv4MappedToIPv6 ? peer.MapToIPv4() : peer))
+            if (!LanPairApi.IsLocal(ctx))
             {
                 await LanPairApi.Guard(ctx, () => next(ctx), origins);
                 return;
