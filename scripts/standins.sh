@@ -27,8 +27,9 @@ mkdir -p "$WINSPOOL_DIR/XP-80C" "$WINSPOOL_DIR/XP-365B" "$POWERSHELL_STATE" "$CU
 gcc -shared -fPIC -o "$PRINTAGENT_RUN/libwinspool.drv.so" "$root/stubs/winspool.c"
 
 sed -i "s|^Out .*|Out $CUPS_PDF_DIR|" /etc/cups/cups-pdf.conf
-lpstat -r >/dev/null 2>&1 || cupsd
-for _ in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
+cups_up() { LC_ALL=C lpstat -r 2>/dev/null | grep -qx "scheduler is running"; }
+cups_up || cupsd
+for _ in $(seq 50); do cups_up && break; sleep 0.2; done
 for queue in Office Office-PDF; do
     lpadmin -p "$queue" -E -v cups-pdf:/ -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd 2>/dev/null
 done
