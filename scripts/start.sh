@@ -5,4 +5,4 @@ set -e
 cd "$(dirname "$0")/.."
 source scripts/standins.sh
 dotnet build src/PrintAgent.csproj -f net10.0 -v q -nologo
-dotnet src/bin/Debug/net10.0/PrintAgent.dll --Agent:DataDir="$PRINTAGENT_RUN/data" "$@"
+dotnet src/bin/Debug/net10.0/PrintAgent.dll "$@"

@@ -42,9 +42,11 @@ public sealed class LabelTransport : ILabelTransport
             document.PrintPage += (_, e) =>
             {
                 // Page units are hundredths of an inch, the same as the paper size; libgdiplus takes
-                // them as points.
+                // them as points, save in DrawImage given a destination rectangle alone, hence the
+                // source rectangle.
                 if (!OperatingSystem.IsWindows()) e.Graphics!.ScaleTransform(0.72f, 0.72f);
-                e.Graphics!.DrawImage(images[next++], new RectangleF(0, 0, size.Width, size.Height));
+                var image = images[next++];
+                e.Graphics!.DrawImage(image, new RectangleF(0, 0, size.Width, size.Height), new RectangleF(0, 0, image.Width, image.Height), GraphicsUnit.Pixel);
                 e.HasMorePages = next < images.Count;
             };
             document.PrintController = new StandardPrintController();

@@ -115,6 +115,9 @@ public class LabelTests
             Assert.Equal(["done"], Statuses(await agent.LabelSettled(job.GetProperty("id").GetString()!)));
         });
         Assert.StartsWith("%PDF", File.ReadAllText(Assert.Single(files))[..4]);
+        // Ghostscript's bbox device measures the drawn label: the whole 50 × 30 mm page.
+        using var gs = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gs", ["-q", "-dBATCH", "-dNOPAUSE", "-sDEVICE=bbox", files[0]]) { RedirectStandardError = true })!;
+        Assert.Contains("%%BoundingBox: 0 0 141 85", gs.StandardError.ReadToEnd());
     }
 
     [Fact]
