@@ -79,6 +79,8 @@ class Shop(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(data)))
+        # The server closes the connection after each answer; saying so keeps a client from reusing it.
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(data)
 
