@@ -801,8 +801,9 @@ public sealed class LabelJobStore
                 int copies = it.Seq - 1 < request.Pages.Count ? request.Pages[it.Seq - 1].Copies ?? request.Copies : 1;
                 return Enumerable.Repeat(one, copies);
             }).ToList();
-            // The virtual printer already owns layout, so nothing extra runs on top of it.
-            var outgoing = request.Pages.Any(p => (p.Copies ?? request.Copies) > 1) ? CloneWithCopies(request, 1) : request;
+            // The virtual printer already owns layout, so nothing extra runs on top of it: the copies
+            // are in the source, and the driver is asked for one.
+            var outgoing = request.Copies > 1 || request.Pages.Any(p => (p.Copies ?? request.Copies) > 1) ? CloneWithCopies(request, 1) : request;
             bool started = false;
             try
             {

@@ -69,7 +69,8 @@ public static class LanAccess
     ];
 
     /// <summary>
-    /// Raised after each Save completes, outside the lock.
+    /// Raised after each Save completes, outside Save's own lock; SetEnabled and RenewCode still
+    /// hold it then.
     /// </summary>
     public static event Action? Changed;
     public static string? Error { get; set; }
@@ -122,17 +123,21 @@ public static class LanAccess
 
     public static void SetEnabled(bool enabled)
     {
-        var cur = Current;
-        // Toggling keeps the existing code, so already-paired clients stay valid; a new code is
-        // drawn only if the stored one is malformed.
-        Save(new LanState { Enabled = enabled, Code = IsCode(cur.Code) ? cur.Code : NewCode() });
+        // The read and the save share the lock, so a concurrent renewal is not overwritten.
+        lock (gate)
+        {
+            var cur = Current;
+            // Toggling keeps the existing code, so already-paired clients stay valid; a new code is
+            // drawn only if the stored one is malformed.
+            Save(new LanState { Enabled = enabled, Code = IsCode(cur.Code) ? cur.Code : NewCode() });
+        }
     }
 
     /// <summary>New code, immediately invalidating every client still holding the old one.</summary>
     public static string RenewCode()
     {
         var code = NewCode();
-        Save(new LanState { Enabled = Current.Enabled, Code = code });
+        lock (gate) Save(new LanState { Enabled = Current.Enabled, Code = code });
         // Clearing the counters also lifts every active lockout.
         failures.Clear();   // a fresh code is a fresh start; old lockouts should not survive it
         return code;

@@ -53,6 +53,9 @@ public static class LanDiscovery
     [DllImport("dnsapi.dll")]
     private static extern uint DnsServiceDeRegister(IntPtr pRequest, IntPtr pCancel);
 
+    [DllImport("dnsapi.dll")]
+    private static extern void DnsServiceFreeInstance(IntPtr pInstance);
+
     /// <summary>
     /// Field order and types must match the native register request layout, or marshalling passes
     /// wrong values.
@@ -142,8 +145,8 @@ public static class LanDiscovery
                 var rc = DnsServiceRegister(requestHandle.AddrOfPinnedObject(), IntPtr.Zero);
                 State = rc == DNS_REQUEST_PENDING ? "pending" : "failed:" + rc;
                 // Only the pending code means the request was accepted. Any other result frees the
-                // pinned request and clears instance, so Start can be tried again.
-                if (rc != DNS_REQUEST_PENDING) { requestHandle.Free(); instance = IntPtr.Zero; }
+                // pinned request and the instance, so Start can be tried again.
+                if (rc != DNS_REQUEST_PENDING) { requestHandle.Free(); DnsServiceFreeInstance(instance); instance = IntPtr.Zero; }
             }
             catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException or MarshalDirectiveException)
             { State = "unsupported"; instance = IntPtr.Zero; }
@@ -162,11 +165,13 @@ public static class LanDiscovery
 
             try
             {
-                // Deregistration reuses the pinned request. Its return code is not checked, and
-                // State becomes off either way.
+                // Deregistration reuses the pinned request, then the request and the instance are
+                // freed. Its return code is not checked, and State becomes off either way.
                 DnsServiceDeRegister(requestHandle.AddrOfPinnedObject(), IntPtr.Zero);
+                DnsServiceFreeInstance(instance);
             }
             catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
+            requestHandle.Free();
 
             instance = IntPtr.Zero;
             State = "off";

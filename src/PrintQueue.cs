@@ -2,7 +2,7 @@
  * Keeps a durable print queue with a single consumer. Add fingerprints each job and saves it as
  * one JSON file before handing it to an unbounded channel. ExecuteAsync is the only reader and
  * prints jobs one at a time, rewriting the file at each status change. The states map is what Get
- * reports, so every status change goes through Save except the one case where saving itself
+ * reports, so every status change goes through Save except the cases where saving itself
  * failed. The constructor runs Recover before the host can start ExecuteAsync, so jobs left queued
  * on disk are re-enqueued and interrupted prints show up as unknown.
  */
@@ -108,6 +108,20 @@ public sealed class PrintQueue : BackgroundService
         states[job.Id] = state;
     }
 
+    /// <summary>
+    /// A save that fails after a failed attempt must not end the only consumer: memory takes the
+    /// state, and the file keeps the last one saved (printing reads as unknown after a restart).
+    /// </summary>
+    private void SaveOrKeep(Job job, JobState state)
+    {
+        try { Save(job, state); }
+        catch (IOException ex)
+        {
+            states[job.Id] = state;
+            log.LogError(ex, "Job {Id}: status {Status} could not be saved", job.Id, state.Status);
+        }
+    }
+
     private void Recover()
     {
         foreach (var file in Directory.EnumerateFiles(directory, "*.json"))
@@ -188,13 +202,13 @@ public sealed class PrintQueue : BackgroundService
                     if (i + 1 == attempts)
                         // An admitted label that may already have fed must never collapse
                         // to failed, which would invite a duplicate print.
-                        Save(job, new(job.Id, job.DocumentType.Equals("label", StringComparison.OrdinalIgnoreCase)
+                        SaveOrKeep(job, new(job.Id, job.DocumentType.Equals("label", StringComparison.OrdinalIgnoreCase)
                             && ex is not NotPrintedException ? "unknown" : "failed", ex.Message));
                     else
                     {
                         // Between attempts the job is saved as queued, so a restart during the
                         // pause re-enqueues it; cancelling the token here ends ExecuteAsync.
-                        Save(job, new(job.Id, "queued"));
+                        SaveOrKeep(job, new(job.Id, "queued"));
                         await Task.Delay(TimeSpan.FromSeconds(2 * (i + 1)), token);
                     }
                 }

@@ -178,6 +178,7 @@ public class LabelTests
     {
         public readonly List<byte[]> Sent = [];
         public IReadOnlyList<byte[]>? DriverPages;
+        public int DriverCopies;
         public Action<int> OnSend = _ => { };
 
         public void SendRaw(LabelPrinterTarget target, byte[] data, string documentName, CancellationToken cancel)
@@ -190,6 +191,7 @@ public class LabelTests
         {
             spooling();
             DriverPages = pages;
+            DriverCopies = request.Copies;
         }
     }
 
@@ -264,5 +266,11 @@ public class LabelTests
         Assert.Equal(recorder.DriverPages[1], recorder.DriverPages[2]);
         Assert.NotEqual(recorder.DriverPages[0], recorder.DriverPages[1]);
         Assert.Equal("done", store.Get(id)!.Status);
+        // Pages that each ask for one copy print once: the driver is not asked for the job's copies.
+        request = Request(null, 2, "driver");
+        request.Copies = 3;
+        request.Pages.ForEach(p => p.Copies = 1);
+        store.Process(store.Add(request, 2, DateTime.UtcNow).Job!.Id, recorder, () => DateTime.UtcNow);
+        Assert.Equal((2, 1), (recorder.DriverPages.Count, recorder.DriverCopies));
     }
 }

@@ -92,6 +92,7 @@ public class LanTests
             await Agent.Until(async () => { try { await http.GetAsync("/Agent/Info"); return true; } catch (HttpRequestException) { return false; } });
             await http.PostAsJsonAsync("/Agent/Lan", new { enabled = true });
             await Agent.Until(async () => { try { return (await Status()).GetProperty("listening").GetBoolean(); } catch (HttpRequestException) { return false; } });
+            Assert.True((await Status()).GetProperty("firewall").GetBoolean());
             var agent = $"http://{Env("PRINT_HOST_IP")}:{port}";
             var code = (await Status()).GetProperty("code").GetString()!;
             Assert.Equal(200, FromNamespace(agent + "/Agent/Info").Status);

@@ -147,6 +147,22 @@ public class PrinterTests
     }
 
     [Fact]
+    public async Task A_status_the_disk_cannot_save_still_settles_and_the_queue_goes_on()
+    {
+        await using var agent = new Agent("--Agent:Retries=1");
+        var accepted = await agent.Json(await agent.Post("/Printer/Jobs", Bill(("printerName", "Không có máy này"))));
+        // During the pause before the retry the queue folder turns into a file, so every save fails.
+        await Task.Delay(500);
+        var queue = Path.Combine(agent.Data, "queue");
+        Directory.Delete(queue, true);
+        File.WriteAllText(queue, "");
+        Assert.Equal("failed", Status(await agent.Settled(accepted.GetProperty("jobId").GetString()!)));
+        File.Delete(queue);
+        Directory.CreateDirectory(queue);
+        Assert.Equal("failed", Status(await agent.PrintBill(Bill(("printerName", "Không có máy này")))));
+    }
+
+    [Fact]
     public async Task A_retried_job_id_answers_its_state_and_other_content_conflicts()
     {
         await using var agent = new Agent();
