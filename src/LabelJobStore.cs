@@ -803,7 +803,7 @@ public sealed class LabelJobStore
             }).ToList();
             // The virtual printer already owns layout, so nothing extra runs on top of it: the copies
             // are in the source, and the driver is asked for one.
-            var outgoing = request.Copies > 1 || request.Pages.Any(p => (p.Copies ?? request.Copies) > 1) ? CloneWithCopies(request, 1) : request;
+            var outgoing = request.Copies > 1 ? CloneWithCopies(request, 1) : request;
             bool started = false;
             try
             {
