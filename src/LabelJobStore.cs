@@ -188,7 +188,7 @@ public sealed class LabelJobStore
         // and done leave nothing to resume, so the pages are dropped; done plus one held item
         // keeps them.
         job.FinishedAt ??= now;
-        if (!job.Items.Any(i => i.Status == "failed" && i.Resumable)) DropPages(job);
+        if (!job.Items.Any(i => i.Status == LabelStatus.Failed && i.Resumable)) DropPages(job);
     }
 
     /// <summary>
@@ -300,7 +300,7 @@ public sealed class LabelJobStore
                 {
                     // The job is finished but still holds pages that nothing can use, so they are
                     // freed.
-                    if (!job.Items.Any(i => i.Status == "failed" && i.Resumable))
+                    if (!job.Items.Any(i => i.Status == LabelStatus.Failed && i.Resumable))
                     {
                         DropPages(job);
                         TrySaveState(job);
@@ -309,19 +309,19 @@ public sealed class LabelJobStore
                 else if (active)
                 {
                     // Mid-item when we died: go back to the previous rule: unknown.
-                    foreach (var item in job.Items.Where(i => i.Status == "sent"))
+                    foreach (var item in job.Items.Where(i => i.Status == LabelStatus.Sent))
                     {
                         // An item still marked sent might already be on paper, so it becomes
                         // unknown and is never resumable. This is the rule that stops a reprint
                         // after a crash.
-                        item.Status = "unknown";
-                        item.Code = "AGENT_RESTART";
+                        item.Status = LabelStatus.Unknown;
+                        item.Code = LabelItemCode.AgentRestart;
                         item.Resumable = false;
                         item.At = now;
                         item.Error = "Công cụ in bị tắt (hoặc mất điện) khi đang gửi tem này — không rõ đã in chưa; kiểm tra giấy trước khi in lại.";
                     }
-                    var queued = job.Items.Where(i => i.Status == "queued").ToList();
-                    bool anyUnknown = job.Items.Any(i => i.Status == "unknown");
+                    var queued = job.Items.Where(i => i.Status == LabelStatus.Queued).ToList();
+                    bool anyUnknown = job.Items.Any(i => i.Status == LabelStatus.Unknown);
                     // A zero or negative window turns auto-resume off. For example, with a
                     // 10-minute window a job last touched 12 minutes ago is held, while one
                     // touched 5 minutes ago continues on its own.
@@ -330,8 +330,8 @@ public sealed class LabelJobStore
                     if (job.CancelRequested)
                         foreach (var item in queued)
                         {
-                            item.Status = "cancelled";
-                            item.Code = "CANCELLED";
+                            item.Status = LabelStatus.Cancelled;
+                            item.Code = LabelItemCode.Cancelled;
                             item.Error = "Đã huỷ, chưa in.";
                             item.Resumable = false;
                             item.At = now;
@@ -350,8 +350,8 @@ public sealed class LabelJobStore
                         // confirms.
                         foreach (var item in queued)
                         {
-                            item.Status = "failed";
-                            item.Code = "HELD_AFTER_RESTART";
+                            item.Status = LabelStatus.Failed;
+                            item.Code = LabelItemCode.HeldAfterRestart;
                             item.Error = reason;
                             item.Resumable = job.Request is not null;
                             item.At = now;
@@ -472,7 +472,7 @@ public sealed class LabelJobStore
         {
             if (!jobs.TryGetValue(id, out var job)) return 0;
             // Returns zero when an item is being sent or nothing is queued.
-            if (job.Items.Any(i => i.Status == "sent") || !job.Items.Any(i => i.Status == "queued")) return 0;
+            if (job.Items.Any(i => i.Status == LabelStatus.Sent) || !job.Items.Any(i => i.Status == LabelStatus.Queued)) return 0;
             // Counts earlier-queued jobs that still have any active item. For example, two such
             // jobs ahead gives position 3.
             return jobs.Values.Count(j => j.QueueNo < job.QueueNo && j.Items.Any(i => LabelStatus.Active(i.Status))) + 1;
@@ -486,8 +486,8 @@ public sealed class LabelJobStore
             if (!jobs.TryGetValue(id, out var job)) return new LabelJobAction(null, NotFound, false);
             // Held resumable items count as waiting too, so a cancel also gives up the chance to
             // Resume them.
-            var waiting = job.Items.Where(i => i.Status == "queued" || (i.Status == "failed" && i.Resumable)).ToList();
-            bool currentStillSending = job.Items.Any(i => i.Status == "sent");
+            var waiting = job.Items.Where(i => i.Status == LabelStatus.Queued || (i.Status == LabelStatus.Failed && i.Resumable)).ToList();
+            bool currentStillSending = job.Items.Any(i => i.Status == LabelStatus.Sent);
             // When nothing is waiting and nothing is sending, the job is returned unchanged with
             // no rev bump.
             if (waiting.Count == 0 && !currentStillSending)
@@ -497,8 +497,8 @@ public sealed class LabelJobStore
             job.CancelRequested = true;
             foreach (var item in waiting)
             {
-                item.Status = "cancelled";
-                item.Code = "CANCELLED";
+                item.Status = LabelStatus.Cancelled;
+                item.Code = LabelItemCode.Cancelled;
                 item.Error = "Đã huỷ, chưa in.";
                 item.Resumable = false;
                 item.At = now;
@@ -522,7 +522,7 @@ public sealed class LabelJobStore
             if (job.Items.Any(i => LabelStatus.Active(i.Status)))
                 return new LabelJobAction(null, new LabelError(409, "LABEL_JOB_STATE", "Job đang in, chưa thể tiếp tục."), false);
             // A null fromSeq means from the first page. Unknown items are never targets.
-            var targets = job.Items.Where(i => i.Status == "failed" && i.Resumable && i.Seq >= (fromSeq ?? 1)).ToList();
+            var targets = job.Items.Where(i => i.Status == LabelStatus.Failed && i.Resumable && i.Seq >= (fromSeq ?? 1)).ToList();
             if (targets.Count == 0)
                 return new LabelJobAction(null, new LabelError(409, "LABEL_NOTHING_TO_RESUME",
                     "Không còn tem nào chắc chắn chưa in để tiếp tục."), false);
@@ -531,7 +531,7 @@ public sealed class LabelJobStore
                     "Ảnh tem của job đã bị xoá (quá 24 giờ); tạo lệnh in mới."), false);
             // Acknowledging only lets the certainly-unprinted items through; unknown items stay
             // unknown.
-            if (job.Items.Any(i => i.Status == "unknown") && !acknowledgeUnknown)
+            if (job.Items.Any(i => i.Status == LabelStatus.Unknown) && !acknowledgeUnknown)
                 return new LabelJobAction(null, new LabelError(409, "LABEL_UNKNOWN_UNCONFIRMED",
                     "Có tem không rõ đã in hay chưa. Kiểm tra giấy rồi xác nhận để in tiếp phần chắc chắn chưa in (tem không rõ sẽ KHÔNG được in lại)."), false);
             if (jobs.Values.Count(j => j.Items.Any(i => LabelStatus.Active(i.Status))) >= MaxActive)
@@ -542,7 +542,7 @@ public sealed class LabelJobStore
             var before = targets.Select(i => (i.Error, i.Code, i.At)).ToList();
             foreach (var item in targets)
             {
-                item.Status = "queued";
+                item.Status = LabelStatus.Queued;
                 item.Error = null;
                 item.Code = null;
                 item.Resumable = false;
@@ -563,7 +563,7 @@ public sealed class LabelJobStore
                 // disk still holds the pre-resume state.
                 for (int i = 0; i < targets.Count; i++)
                 {
-                    targets[i].Status = "failed";
+                    targets[i].Status = LabelStatus.Failed;
                     targets[i].Resumable = true;
                     targets[i].Error = before[i].Error;
                     targets[i].Code = before[i].Code;
@@ -589,10 +589,10 @@ public sealed class LabelJobStore
         // making this return Skip, or sees the items as sent.
         lock (sync)
         {
-            if (job.CancelRequested || items.Any(i => i.Status != "queued")) return Begin.Skip;
+            if (job.CancelRequested || items.Any(i => i.Status != LabelStatus.Queued)) return Begin.Skip;
             foreach (var item in items)
             {
-                item.Status = "sent";
+                item.Status = LabelStatus.Sent;
                 item.SentAt = now;
                 item.At = now;
                 // Attempts counts send starts and is taken back below if the start cannot be
@@ -612,8 +612,8 @@ public sealed class LabelJobStore
                 {
                     // The rollback is not saved, so the disk still shows these items as queued. A
                     // restart then handles them as queued, never as in-flight.
-                    item.Status = "failed";
-                    item.Code = "STORAGE";
+                    item.Status = LabelStatus.Failed;
+                    item.Code = LabelItemCode.Storage;
                     item.Resumable = true;
                     item.Attempts--;
                     item.Error = "Chưa in: không ghi được hàng đợi trên ổ đĩa (đầy/không có quyền).";
@@ -653,12 +653,12 @@ public sealed class LabelJobStore
         // locks can be re-entered, so Set taking the same lock inside is allowed.
         lock (sync)
         {
-            var rest = job.Items.Where(i => i.Status == "queued").ToList();
+            var rest = job.Items.Where(i => i.Status == LabelStatus.Queued).ToList();
             if (rest.Count == 0) return;
             // With a cancel flag the rest become cancelled; otherwise they are failed with
             // NOT_SENT and left resumable for the user.
-            if (job.CancelRequested) Set(job, rest, "cancelled", "Đã huỷ, chưa in.", now, "CANCELLED");
-            else Set(job, rest, "failed", reason, now, "NOT_SENT", resumable: true);
+            if (job.CancelRequested) Set(job, rest, LabelStatus.Cancelled, "Đã huỷ, chưa in.", now, LabelItemCode.Cancelled);
+            else Set(job, rest, LabelStatus.Failed, reason, now, LabelItemCode.NotSent, resumable: true);
         }
     }
 
@@ -672,9 +672,9 @@ public sealed class LabelJobStore
         // A NotPrintedException leaves the items failed and resumable with its own code. Anything
         // else makes them unknown and not resumable, with the LabelUnknownException code or
         // CONNECTION_LOST.
-        if (e is NotPrintedException np) Set(job, items, "failed", e.Message, now, np.Code, resumable: true);
-        else Set(job, items, "unknown", "Không rõ đã in: " + e.Message + " — kiểm tra giấy trước khi in lại.", now,
-            (e as LabelUnknownException)?.Code ?? "CONNECTION_LOST");
+        if (e is NotPrintedException np) Set(job, items, LabelStatus.Failed, e.Message, now, np.Code, resumable: true);
+        else Set(job, items, LabelStatus.Unknown, "Không rõ đã in: " + e.Message + " — kiểm tra giấy trước khi in lại.", now,
+            (e as LabelUnknownException)?.Code ?? LabelItemCode.ConnectionLost);
     }
 
     /// <summary>Deep copy by a JSON round trip, with a different copy count.</summary>
@@ -732,7 +732,7 @@ public sealed class LabelJobStore
         {
             // Gone or nothing to print (settled if it restarted while cancelling): drop the token and stand down.
             if (!jobs.TryGetValue(id, out job!) || job.Request is null
-                || !job.Items.Any(i => i.Status == "queued"))
+                || !job.Items.Any(i => i.Status == LabelStatus.Queued))
             {
                 cts.Dispose();
                 return;
@@ -759,7 +759,7 @@ public sealed class LabelJobStore
         // but BeginSend refuses it.
         List<LabelJobItem> Waiting()
         {
-            lock (sync) return job.Items.Where(i => i.Status == "queued").ToList();
+            lock (sync) return job.Items.Where(i => i.Status == LabelStatus.Queued).ToList();
         }
 
         string document = string.IsNullOrWhiteSpace(request.DocumentName) ? "POS Mobile tem nhan" : request.DocumentName;
@@ -771,7 +771,7 @@ public sealed class LabelJobStore
         var validation = LabelRules.Validate(request, out pages);
         if (validation is not null)
         {
-            Set(job, Waiting(), "failed", "Job lưu trên đĩa không hợp lệ.", clock(), "PAGE_INVALID");
+            Set(job, Waiting(), LabelStatus.Failed, "Job lưu trên đĩa không hợp lệ.", clock(), LabelItemCode.PageInvalid);
             return;
         }
         var printer = request.Printer!;
@@ -812,13 +812,13 @@ public sealed class LabelJobStore
                 transport.PrintDriver(printer, source, outgoing, document, () =>
                 {
                     var began = BeginSend(job, waiting, clock());
-                    if (began == Begin.Skip) throw new NotPrintedException("Đã huỷ trước khi in.", null, "CANCELLED");
+                    if (began == Begin.Skip) throw new NotPrintedException("Đã huỷ trước khi in.", null, LabelItemCode.Cancelled);
                     if (began == Begin.Storage)
-                        throw new NotPrintedException("Chưa in: không ghi được hàng đợi trên ổ đĩa.", null, "STORAGE");
+                        throw new NotPrintedException("Chưa in: không ghi được hàng đợi trên ổ đĩa.", null, LabelItemCode.Storage);
                     started = true;
                 });
                 // Items are marked done only when PrintDriver returns normally.
-                Set(job, waiting, "done", null, clock());
+                Set(job, waiting, LabelStatus.Done, null, clock());
             }
             catch (Exception ex)
             {
@@ -829,14 +829,14 @@ public sealed class LabelJobStore
                 {
                     lock (sync)
                     {
-                        var never = waiting.Where(i => i.Status == "queued").ToList();
-                        if (job.CancelRequested) Set(job, never, "cancelled", "Đã huỷ, chưa in.", clock(), "CANCELLED");
-                        else Set(job, never, "failed", ex.Message, clock(), (ex as NotPrintedException)?.Code ?? "PRINTER_UNAVAILABLE", resumable: true);
+                        var never = waiting.Where(i => i.Status == LabelStatus.Queued).ToList();
+                        if (job.CancelRequested) Set(job, never, LabelStatus.Cancelled, "Đã huỷ, chưa in.", clock(), LabelItemCode.Cancelled);
+                        else Set(job, never, LabelStatus.Failed, ex.Message, clock(), (ex as NotPrintedException)?.Code ?? LabelItemCode.PrinterUnavailable, resumable: true);
                     }
                 }
                 else if (ex is NotPrintedException bad)
-                    Set(job, waiting, "failed", ex.Message, clock(), bad.Code, resumable: true);
-                else Set(job, waiting, "unknown", "Không rõ đã in: " + ex.Message + " — kiểm tra giấy trước khi in lại.", clock(), (ex as LabelUnknownException)?.Code ?? "CONNECTION_LOST");
+                    Set(job, waiting, LabelStatus.Failed, ex.Message, clock(), bad.Code, resumable: true);
+                else Set(job, waiting, LabelStatus.Unknown, "Không rõ đã in: " + ex.Message + " — kiểm tra giấy trước khi in lại.", clock(), (ex as LabelUnknownException)?.Code ?? LabelItemCode.ConnectionLost);
             }
             return;
         }
@@ -863,7 +863,7 @@ public sealed class LabelJobStore
             {
                 // An encoding failure fails this item and every remaining queued item as not
                 // resumable.
-                Set(job, Waiting(), "failed", "Trang hỏng: " + ex.Message, clock(), "PAGE_INVALID");
+                Set(job, Waiting(), LabelStatus.Failed, "Trang hỏng: " + ex.Message, clock(), LabelItemCode.PageInvalid);
                 return;
             }
 
@@ -879,7 +879,7 @@ public sealed class LabelJobStore
             {
                 // On success only this item is marked done.
                 transport.SendRaw(printer, wire, document, cancel);
-                Set(job, new[] { item }, "done", null, clock());
+                Set(job, new[] { item }, LabelStatus.Done, null, clock());
             }
             catch (Exception ex)
             {

@@ -149,7 +149,7 @@ public sealed class LabelJobItem
     /// <summary>
     /// New items start as "queued" with zero attempts and no timestamps.
     /// </summary>
-    public string Status { get; set; } = "queued";
+    public string Status { get; set; } = LabelStatus.Queued;
     public string? Error { get; set; }
     public string? Code { get; set; }
     public bool Resumable { get; set; }

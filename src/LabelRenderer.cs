@@ -18,7 +18,7 @@ public sealed class NotPrintedException : Exception
     /// Code defaults to PRINTER_UNAVAILABLE; SizeMm passes that value explicitly, and
     /// PrinterPreflight passes its own codes such as PRINTER_OFFLINE or PAPER_OUT.
     /// </summary>
-    public NotPrintedException(string message, Exception? inner = null, string code = "PRINTER_UNAVAILABLE") : base(message, inner) => Code = code;
+    public NotPrintedException(string message, Exception? inner = null, string code = LabelItemCode.PrinterUnavailable) : base(message, inner) => Code = code;
     public string Code { get; }
 }
 
@@ -223,7 +223,7 @@ public static class LabelRenderer
             int w = int.Parse(m.Groups[1].Value), h = int.Parse(m.Groups[2].Value);
             if (w is >= 20 and <= 110 && h is >= 15 and <= 150) return (w, h);
         }
-        throw new NotPrintedException("Khổ tem không hợp lệ", code: "PRINTER_UNAVAILABLE");
+        throw new NotPrintedException("Khổ tem không hợp lệ", code: LabelItemCode.PrinterUnavailable);
     }
 
     public static bool IsSize(string? paper)

@@ -94,7 +94,7 @@ internal static class LabelRawPrinter
         if (!OpenPrinter(name, out var h, nint.Zero))
             throw new NotPrintedException(
                 $"Máy in \"{name}\" không tồn tại hoặc chưa cài driver",
-                code: "PRINTER_UNAVAILABLE");
+                code: LabelItemCode.PrinterUnavailable);
         try
         {
             // When this snapshot cannot be read, the preflight check is skipped and printing goes
@@ -110,7 +110,7 @@ internal static class LabelRawPrinter
             // Cancellation is checked here only, before any job exists; after this point the token
             // is only handed on to SpoolWatch.Wait.
             if (cancel.IsCancellationRequested)
-                throw new NotPrintedException("Đã huỷ trước khi gửi.", code: "CANCELLED");
+                throw new NotPrintedException("Đã huỷ trước khi gửi.", code: LabelItemCode.Cancelled);
             var doc = new DocInfo { Name = documentName, DataType = "RAW" };
             // StartDocPrinter returns the new job id, with 0 meaning failure; the id is needed
             // later to delete or poll the job.
@@ -118,7 +118,7 @@ internal static class LabelRawPrinter
             if (job == 0)
                 throw new NotPrintedException(
                     $"Không mở được hàng đợi máy in \"{name}\"",
-                    code: "PRINTER_UNAVAILABLE");
+                    code: LabelItemCode.PrinterUnavailable);
             // Captures h and job, so the same delete action serves the write-failure path below
             // and is also handed to SpoolWatch.Wait.
             Action deleteJob = () => SetJob(h, job, 0, nint.Zero, JobControlDelete);
@@ -133,7 +133,7 @@ internal static class LabelRawPrinter
                 try
                 {
                     if (!StartPagePrinter(h))
-                        throw new LabelUnknownException("PRINTER_ERROR",
+                        throw new LabelUnknownException(LabelItemCode.PrinterError,
                             $"Không mở được trang in trên \"{name}\"");
                     try
                     {
@@ -141,7 +141,7 @@ internal static class LabelRawPrinter
                         // CONNECTION_LOST just as a false return does.
                         if (!WritePrinter(h, bytes, bytes.Length, out var written) ||
                             written != bytes.Length)
-                            throw new LabelUnknownException("CONNECTION_LOST",
+                            throw new LabelUnknownException(LabelItemCode.ConnectionLost,
                                 "Ghi dữ liệu vào hàng đợi máy in bị lỗi");
                     }
                     finally

@@ -29,17 +29,17 @@ public static class PrinterPreflight
     public static NotPrintedException? Check(string printer, uint attributes, uint status)
     {
         if ((attributes & AttributeWorkOffline) != 0)
-            return new NotPrintedException("Máy in \"" + printer + "\" đang bật \"Dùng máy in ngoại tuyến\" trong Windows", code: "PRINTER_OFFLINE");
+            return new NotPrintedException("Máy in \"" + printer + "\" đang bật \"Dùng máy in ngoại tuyến\" trong Windows", code: LabelItemCode.PrinterOffline);
         if ((status & (Offline | NotAvailable)) != 0)
-            return new NotPrintedException("Máy in \"" + printer + "\" đang ngoại tuyến (cáp USB/nguồn?)", code: "PRINTER_OFFLINE");
+            return new NotPrintedException("Máy in \"" + printer + "\" đang ngoại tuyến (cáp USB/nguồn?)", code: LabelItemCode.PrinterOffline);
         if ((status & (PaperOut | PaperProblem)) != 0)
-            return new NotPrintedException("Máy in \"" + printer + "\" báo hết giấy/tem", code: "PAPER_OUT");
+            return new NotPrintedException("Máy in \"" + printer + "\" báo hết giấy/tem", code: LabelItemCode.PaperOut);
         if ((status & (UserIntervention | PaperJam | DoorOpen)) != 0)
-            return new NotPrintedException("Máy in \"" + printer + "\" cần xử lý (kẹt giấy/mở nắp)", code: "PRINTER_ATTENTION");
+            return new NotPrintedException("Máy in \"" + printer + "\" cần xử lý (kẹt giấy/mở nắp)", code: LabelItemCode.PrinterAttention);
         if ((status & Paused) != 0)
-            return new NotPrintedException("Hàng đợi máy in \"" + printer + "\" đang tạm dừng trong Windows", code: "SPOOL_PAUSED");
+            return new NotPrintedException("Hàng đợi máy in \"" + printer + "\" đang tạm dừng trong Windows", code: LabelItemCode.SpoolPaused);
         if ((status & (Error | PendingDeletion)) != 0)
-            return new NotPrintedException("Máy in \"" + printer + "\" đang báo lỗi", code: "PRINTER_ERROR");
+            return new NotPrintedException("Máy in \"" + printer + "\" đang báo lỗi", code: LabelItemCode.PrinterError);
         return null;
     }
 }
