@@ -47,7 +47,7 @@ public static partial class LabelRules
     public static int MaxCopiesFor(string language) => language switch
     {
         "driver" => MaxDriverCopies,
-        "cpcl" => 1024,
+        "cpcl" => LabelCpcl.MaxCopies,
         _ => MaxCopies
     };
 

@@ -113,7 +113,7 @@ public static class LanDiscovery
                 // read as one uint in the machine's byte order.
                 if (ipv4 is not null && System.Net.IPAddress.TryParse(ipv4, out var ip)) ipv4Host = BitConverter.ToUInt32(ip.GetAddressBytes(), 0);
                 var host = Environment.MachineName + ".local";
-                var instanceName = InstanceLabel(Environment.MachineName) + "._velveria-print._tcp.local";
+                var instanceName = InstanceLabel(Environment.MachineName) + "." + ServiceType + ".local";
                 var version = typeof(LanDiscovery).Assembly.GetName().Version?.ToString(3) ?? "";
                 // The property count of 4 must equal the length of both the key and the value
                 // arrays.

@@ -109,7 +109,7 @@ public static class LanPairApi
         if (route == LanRoute.Claim) { await next(); return; }
 
         // ---- A device secret ---------------------------------------------------------
-        var deviceHeader = ctx.Request.Headers["X-VelveRia-Device"].ToString();
+        var deviceHeader = ctx.Request.Headers[LanDevices.TokenHeader].ToString();
         // When a device header is present it alone decides the request, and the six-digit code
         // below is never tried as a fallback.
         if (deviceHeader.Length > 0)
@@ -153,7 +153,7 @@ public static class LanPairApi
 
         // ---- The 6-digit code --------------------------------------------------------
         // The header is the channel; the legacy pairing page may carry it in ?code=.
-        var body = ctx.Request.Headers["X-VelveRia-Pair"].ToString();
+        var body = ctx.Request.Headers[LanAccess.Header].ToString();
         // Only the legacy pairing page falls back to the query string; on every other route a
         // missing header means an empty code.
         if (body.Length == 0 && route == LanRoute.LegacyPairPage) body = ctx.Request.Query["code"].ToString();
@@ -198,7 +198,7 @@ public static class LanPairApi
         // address when the connection has none, and a missing header or any non-Ok result yields
         // null.
         if (ctx.Items.TryGetValue(DeviceItem, out var d) && d is LanDevice ok) return ok;
-        var header = ctx.Request.Headers["X-VelveRia-Device"].ToString();
+        var header = ctx.Request.Headers[LanDevices.TokenHeader].ToString();
         var (result, device) = LanDevices.Check(header, ctx.Connection.RemoteIpAddress is { } p
             ? LanGuard.RemoteText(p) : null);
         return result == TokenCheck.Ok ? device : null;
@@ -208,12 +208,12 @@ public static class LanPairApi
     static object DeviceInfo(LanDevice d, string? token = null) => new
     {
         token,                  // ONLY on claim/refresh
-        tokenHeader = token is null ? null : "X-VelveRia-Device",
+        tokenHeader = token is null ? null : LanDevices.TokenHeader,
         deviceId = d.Id,
         deviceName = d.Name,
         expiresAt = d.ExpiresAt,
         // The page re-issues the secret a week before it expires.
-        refreshAfter = d.ExpiresAt.AddDays(-7d),
+        refreshAfter = d.ExpiresAt.AddDays(-LanDevices.RefreshWindowDays),
         agentId = LanDevices.AgentId,
         machineName = Environment.MachineName,
         agentVersion = typeof(LanPairApi).Assembly.GetName().Version?.ToString(3),
@@ -292,7 +292,7 @@ public static class LanPairApi
                 LanGuard.RemoteText(peer));
             if (claim is null)
                 return Error(StatusCodes.Status409Conflict, "PAIR_DEVICE_LIMIT",
-                    $"Máy tính đã ghép đủ {50} thiết bị. Thu hồi bớt thiết bị cũ trên máy tính rồi thử lại.");
+                    $"Máy tính đã ghép đủ {LanDevices.MaxDevices} thiết bị. Thu hồi bớt thiết bị cũ trên máy tính rồi thử lại.");
 
             // The log line carries the id, name and address, never the secret.
             app.Logger.LogInformation("LAN pair: device {Id} '{Name}' from {Ip}", claim.Device.Id,

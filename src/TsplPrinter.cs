@@ -24,7 +24,7 @@ public static class TsplPrinter
             throw new NotPrintedException("Thông số máy in tem không hợp lệ (cổng, GAP 0–10, DENSITY 0–15, SPEED 1–6)",
                 code: LabelItemCode.PrinterUnavailable);
         var (width, height) = LabelRenderer.SizeMm(bill.BlocksJson?.PaperSize);
-        using var rendered = LabelRenderer.Render(bill, config["Agent:Font"], 203);
+        using var rendered = LabelRenderer.Render(bill, config["Agent:Font"], LabelRenderer.Dpi);
         var bitmap = LabelRenderer.ToTsplBits(rendered.Bitmap);
         // A missing setting defaults to 1 and anything else is clamped, so 5 becomes 1 and -2
         // becomes 0.
