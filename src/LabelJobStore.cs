@@ -765,10 +765,9 @@ public sealed class LabelJobStore
         string document = string.IsNullOrWhiteSpace(request.DocumentName) ? "POS Mobile tem nhan" : request.DocumentName;
 
         // Parse every page up front so a corrupt page fails the job before a single label is printed.
-        List<byte[]> pages;
         // Validate also yields the page bytes, indexed by Seq - 1. A failure marks every queued
         // item failed and not resumable.
-        var validation = LabelRules.Validate(request, out pages);
+        var validation = LabelRules.Validate(request, out var pages);
         if (validation is not null)
         {
             Set(job, Waiting(), LabelStatus.Failed, "Job lưu trên đĩa không hợp lệ.", clock(), LabelItemCode.PageInvalid);

@@ -79,8 +79,8 @@ public static class LanAccess
     /// Each cache pairs the time of the read with its value; null means the next call queries
     /// again. A cached network value of null means "unknown" and is still reused until it expires.
     /// </summary>
-    static (DateTime, FirewallState)? firewallCache;
-    static (DateTime, bool?)? networkCache;
+    static (DateTime At, FirewallState Value)? firewallCache;
+    static (DateTime At, bool? Value)? networkCache;
 
     public static LanState Current
     {
@@ -318,8 +318,8 @@ public static class LanAccess
     /// </summary>
     public static FirewallState Firewall()
     {
-        if (firewallCache is { } c && DateTime.UtcNow - c.Item1 < TimeSpan.FromSeconds(20))
-            return c.Item2;
+        if (firewallCache is { } c && DateTime.UtcNow - c.At < TimeSpan.FromSeconds(20))
+            return c.Value;
         // The result is stamped with the time of the read, so the next 20 seconds reuse it.
         var fw = LanFirewall.Check(Port, Program);
         firewallCache = (DateTime.UtcNow, fw);
@@ -374,8 +374,8 @@ public static class LanAccess
     /// </summary>
     public static bool? PublicNetwork()
     {
-        if (networkCache is { } c && DateTime.UtcNow - c.Item1 < TimeSpan.FromSeconds(30))
-            return c.Item2;
+        if (networkCache is { } c && DateTime.UtcNow - c.At < TimeSpan.FromSeconds(30))
+            return c.Value;
         // Joins the categories of all connected profiles with commas, for example
         // "Private,Public".
         var (code, outp) = Run("powershell.exe", "-NoProfile -NonInteractive -Command \"(Get-NetConnectionProfile | Where-Object { $_.IPv4Connectivity -ne 'Disconnected' }).NetworkCategory -join ','\"");

@@ -78,7 +78,7 @@ public static class LegacyCompatibility
         // is needed because the object cannot change while it is being enumerated.
         foreach (var existing in body.Select(p => p.Key).Where(k => k.Equals("onlyIfEnabled", StringComparison.OrdinalIgnoreCase)).ToList())
             body.Remove(existing);
-        body["onlyIfEnabled"] = (JsonNode?)true;
+        body["onlyIfEnabled"] = true;
         return body.ToJsonString();
     }
 
@@ -97,7 +97,7 @@ public static class LegacyCompatibility
         return "bill";
     }
 
-    public static byte[] ReadImage(byte[] json)
+    public static byte[]? ReadImage(byte[] json)
     {
         using var document = System.Text.Json.JsonDocument.Parse(json);
         var root = document.RootElement;
@@ -121,11 +121,11 @@ public static class LegacyCompatibility
 
             // Returns null, not an exception, when data is missing or is not a string, and also
             // when the root is neither an object nor a string.
-            if (!found || data.ValueKind != System.Text.Json.JsonValueKind.String) return null!;
+            if (!found || data.ValueKind != System.Text.Json.JsonValueKind.String) return null;
             root = data;
         }
 
-        if (root.ValueKind != System.Text.Json.JsonValueKind.String) return null!;
+        if (root.ValueKind != System.Text.Json.JsonValueKind.String) return null;
         var encoded = root.GetString() ?? "";
         // Drops a data-URL prefix up to the first comma. Invalid base64 then makes
         // Convert.FromBase64String throw FormatException.

@@ -51,8 +51,7 @@ public static class SpoolWatch
             if (now - started >= options.Timeout)
             {
                 TryDelete(delete);
-                string code = LabelItemCode.SpoolTimeout;
-                throw new LabelUnknownException(code, $"Máy in không nhận lệnh sau {(int)options.Timeout.TotalSeconds} giây (đã xoá lệnh khỏi hàng đợi Windows để không tự in khi cắm lại)");
+                throw new LabelUnknownException(LabelItemCode.SpoolTimeout, $"Máy in không nhận lệnh sau {(int)options.Timeout.TotalSeconds} giây (đã xoá lệnh khỏi hàng đợi Windows để không tự in khi cắm lại)");
             }
             sleep(options.Poll);
         }
@@ -69,10 +68,10 @@ public static class SpoolWatch
     private static LabelUnknownException Unknown(uint problem)
     {
         const string del = "Máy in mất kết nối giữa chừng (rút cáp USB/tắt máy?) — đã xoá lệnh khỏi hàng đợi Windows để máy không tự in khi cắm lại";
-        if ((problem & PaperOut) != 0) return new(LabelItemCode.PaperOut, $"Máy in báo hết giấy/tem giữa chừng — đã xoá lệnh khỏi hàng đợi Windows để máy không tự in khi cắm lại");
+        if ((problem & PaperOut) != 0) return new(LabelItemCode.PaperOut, "Máy in báo hết giấy/tem giữa chừng — đã xoá lệnh khỏi hàng đợi Windows để máy không tự in khi cắm lại");
         if ((problem & Offline) != 0) return new(LabelItemCode.PrinterOffline, del);
-        if ((problem & UserIntervention) != 0) return new(LabelItemCode.PrinterAttention, $"Máy in cần xử lý (kẹt giấy, mở nắp?) — đã xoá lệnh khỏi hàng đợi Windows để máy không tự in khi cắm lại");
-        if ((problem & Paused) != 0) return new(LabelItemCode.SpoolPaused, $"Lệnh in bị tạm dừng trong hàng đợi Windows — đã xoá lệnh khỏi hàng đợi Windows để máy không tự in khi cắm lại");
+        if ((problem & UserIntervention) != 0) return new(LabelItemCode.PrinterAttention, "Máy in cần xử lý (kẹt giấy, mở nắp?) — đã xoá lệnh khỏi hàng đợi Windows để máy không tự in khi cắm lại");
+        if ((problem & Paused) != 0) return new(LabelItemCode.SpoolPaused, "Lệnh in bị tạm dừng trong hàng đợi Windows — đã xoá lệnh khỏi hàng đợi Windows để máy không tự in khi cắm lại");
         return new(LabelItemCode.PrinterError, "Máy in báo lỗi khi đang in (rút cáp/tắt máy?) — đã xoá lệnh khỏi hàng đợi Windows để máy không tự in khi cắm lại");
     }
 }

@@ -50,7 +50,7 @@ public static class TsplPrinter
     {
         // Only a parsable, non-loopback IPv4 address is accepted.
         if (!IPAddress.TryParse(bill.LabelPrinterIp, out var address)
-            || address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork
+            || address.AddressFamily != AddressFamily.InterNetwork
             || IPAddress.IsLoopback(address))
             throw new NotPrintedException("IP máy in tem không hợp lệ", code: LabelItemCode.PrinterUnavailable);
         SendLan(address, bill.LabelPrinterPort, Commands(bill, config));
