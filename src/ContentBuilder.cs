@@ -67,7 +67,7 @@ public static class ContentBuilder
                     foreach (var i in bill.Items) AddItem(i, b, 0); continue;
                 case "time-table":
                     foreach (var ti in bill.Times)
-                        AddText($"{ti.Room} {ti.Start} - {ti.End} {ti.Duration}  {M(ti.Price)}  {M(ti.Amount)}", b);
+                        AddText($"{ti.Room} {ti.Start} - {ti.End} {ti.Duration}  {Money(ti.Price)}  {Money(ti.Amount)}", b);
                     continue;
                 case "totals":
                     // In separate tax mode, a total labelled VAT is replaced by the SeparateTaxes
@@ -75,7 +75,7 @@ public static class ContentBuilder
                     foreach (var tot in bill.Totals.SelectMany(t =>
                         b.TaxMode == "separate" && t.Label == "VAT" && bill.SeparateTaxes?.Count > 0
                             ? bill.SeparateTaxes : new List<Total> { t }))
-                        AddText(tot.Label + ": " + M(tot.Amount),
+                        AddText(tot.Label + ": " + Money(tot.Amount),
                             tot.Emphasis ? new Block { FontSize = b.FontSize, Align = b.Align, Bold = true, Italic = b.Italic, Underline = b.Underline } : b);
                     continue;
                 case "title":
@@ -83,30 +83,30 @@ public static class ContentBuilder
                     // whether the bill is paid.
                     AddText(string.IsNullOrWhiteSpace(b.Content)
                         ? (bill.Paid ? "HOÁ ĐƠN BÁN HÀNG" : "PHIẾU TẠM TÍNH")
-                        : Fx(b.Content), b); continue;
+                        : Fill(b.Content), b); continue;
                 case "info-lines":
-                    AddText(Fx2(b.Content), b); continue;
+                    AddText(FillLines(b.Content), b); continue;
                 default:
-                    AddText(Fx(b.Content), b); continue;
+                    AddText(Fill(b.Content), b); continue;
             }
 
             // vi-VN uses a dot for thousands and a comma for decimals. Trimming the zeros and then
             // the comma turns 12500.50 into "12.500,5" and 100 into "100".
-            static string M(decimal n) => n.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("vi-VN")).TrimEnd('0').TrimEnd(',');
+            static string Money(decimal n) => n.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("vi-VN")).TrimEnd('0').TrimEnd(',');
             // Each {name} becomes its field value, or nothing when the field is missing.
-            string Fx(string? s) => Regex.Replace(s ?? "", @"\{([^{}]+)\}",
+            string Fill(string? s) => Regex.Replace(s ?? "", @"\{([^{}]+)\}",
                 m => fields.TryGetValue(m.Groups[1].Value, out var v) ? v : "");
             // Drops a line when every placeholder in it is missing or blank, and keeps lines with
             // no placeholders. For example, "Table: {table}\nGuest: {guest}" with only table=5
             // prints "Table: 5".
-            string Fx2(string? content) =>
+            string FillLines(string? content) =>
                 string.Join("\n", (content ?? "").Split('\n')
                     .Where(l =>
                     {
                         var tokens = Regex.Matches(l, @"\{([A-Za-z0-9_.]+)\}");
                         return tokens.Count == 0 || tokens.Cast<Match>().Any(m => fields.TryGetValue(m.Groups[1].Value, out var v) && !string.IsNullOrWhiteSpace(v));
                     })
-                    .Select(Fx));
+                    .Select(Fill));
             void AddText(string text, Block b)
             {
                 // Lines are kept unless the block hides empty text and this text is blank.
@@ -128,9 +128,9 @@ public static class ContentBuilder
                 }
                 // For example, quantity 2, price 15000, 10% off and amount 27000 give "x2 × 15.000
                 // (-10%) = 27.000".
-                var priced = "x" + q + " × " + M(item.Price)
+                var priced = "x" + q + " × " + Money(item.Price)
                     + (item.DiscountPercent != 0 ? " (-" + item.DiscountPercent.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "%)" : "")
-                    + " = " + M(item.Amount);
+                    + " = " + Money(item.Amount);
                 // kitchen prints only the name and quantity, twoLine moves the prices to a second
                 // line, and any other layout keeps both on one line.
                 if (b.Layout == "kitchen") AddText(indent + item.Name + "  x" + q, b);

@@ -51,20 +51,20 @@ public static class LabelTspl
 
     public static byte[] BitmapData(MonoImage m)
     {
-        int tr = m.BytesPerRow;
+        int bytesPerRow = m.BytesPerRow;
         int rightPad = m.Width % 8;
         // Width 10 gives rightPad 2 and mask 0xC0, keeping the two real pixels of the last byte.
         int rightMask = rightPad == 0 ? 0xFF : (0xFF << (8 - rightPad)) & 0xFF;
-        byte[] data = new byte[tr * m.Height];
+        byte[] data = new byte[bytesPerRow * m.Height];
         for (int y = 0; y < m.Height; y++)
-            for (int x = 0; x < tr; x++)
+            for (int x = 0; x < bytesPerRow; x++)
             {
-                int b = m.Data[y * tr + x];
-                if (x == tr - 1)
+                int b = m.Data[y * bytesPerRow + x];
+                if (x == bytesPerRow - 1)
                     b &= rightMask; // padding phải = trắng
                 // Bytes are inverted so that a printed dot becomes 0; masking first makes the
                 // padding bits 1 after inversion.
-                data[y * tr + x] = (byte)(~b & 0xFF);
+                data[y * bytesPerRow + x] = (byte)(~b & 0xFF);
             }
         return data;
     }

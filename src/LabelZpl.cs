@@ -23,15 +23,15 @@ public static class LabelZpl
     /// <summary>Một hàng ảnh thành chuỗi hex (bit1=đen), bit đệm bên phải xóa về 0.</summary>
     public static string RowHex(MonoImage m, int y)
     {
-        int tr = m.BytesPerRow;
+        int bytesPerRow = m.BytesPerRow;
         int rightPad = m.Width % 8;
         // Uses the same mask as the TSPL builder, but the bytes are not inverted here.
         int rightMask = rightPad == 0 ? 0xFF : (0xFF << (8 - rightPad)) & 0xFF;
-        var sb = new StringBuilder(tr * 2);
-        for (int x = 0; x < tr; x++)
+        var sb = new StringBuilder(bytesPerRow * 2);
+        for (int x = 0; x < bytesPerRow; x++)
         {
-            int b = m.Data[y * tr + x];
-            if (x == tr - 1)
+            int b = m.Data[y * bytesPerRow + x];
+            if (x == bytesPerRow - 1)
                 b &= rightMask;
             sb.Append(HexDigits[b >> 4]).Append(HexDigits[b & 15]);
         }

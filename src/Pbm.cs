@@ -70,13 +70,13 @@ public static class Pbm
         dx = Math.Max(0, dx);
         dy = Math.Max(0, dy);
         byte[] data = new byte[m.Data.Length];
-        int tr = m.BytesPerRow;
+        int bytesPerRow = m.BytesPerRow;
         // With dx=3, output column x takes source column x+3, so content moves left and the last 3
         // columns stay white.
         for (int y = 0; y + dy < m.Height; y++)
         for (int x = 0; x + dx < m.Width; x++)
             if (m.Black(x + dx, y + dy))
-                data[y * tr + (x >> 3)] |= (byte)(0x80 >> (x & 7));
+                data[y * bytesPerRow + (x >> 3)] |= (byte)(0x80 >> (x & 7));
         return m with { Data = data };
     }
 }
