@@ -3,7 +3,6 @@
  * any configured patterns. Each pattern matches either exactly or through a single leading
  * wildcard label.
  */
-using System.Text.RegularExpressions;
 
 namespace PrintAgent;
 

@@ -5,10 +5,8 @@
  * strings, splits them into active (queued, sent) and final sets, and folds item statuses into one
  * job status.
  */
-using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Microsoft.Win32.SafeHandles;
 
 namespace PrintAgent;
 

@@ -7,7 +7,6 @@
  * checking the secret again. Map registers the claim, self-view and refresh endpoints for phones,
  * plus device admin, QR and policy endpoints that answer only loopback callers.
  */
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

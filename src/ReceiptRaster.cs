@@ -6,7 +6,6 @@
  * translate the paper setting. Both paths use ScaledHeight, so one image yields the same row count
  * either way.
  */
-using QRCoder;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
