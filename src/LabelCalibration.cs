@@ -71,7 +71,7 @@ public static class LabelCalibration
     /// than 80 characters.
     /// </summary>
     private static string NewKey(string prefix)
-        => $"{prefix}-{System.DateTime.UtcNow:yyyyMMddHHmmss}-{System.Guid.NewGuid():N}"[..System.Math.Min(128, prefix.Length + 48)];
+        => $"{prefix}-{DateTime.UtcNow:yyyyMMddHHmmss}-{Guid.NewGuid():N}"[..Math.Min(128, prefix.Length + 48)];
 
     private static LabelError Bad(string code, string message) => new(400, code, message);
 
@@ -79,7 +79,7 @@ public static class LabelCalibration
     public static (LabelPrintRequest? Req, LabelError? Error) BuildTestPrint(LabelTestPrintRequest t)
     {
         if (t == null) return (null, Bad("LABEL_BAD_REQUEST", "Thiếu nội dung yêu cầu in thử."));
-        if (!string.IsNullOrEmpty(t.Kind) && !t.Kind.Equals("ruler", System.StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrEmpty(t.Kind) && !t.Kind.Equals("ruler", StringComparison.OrdinalIgnoreCase))
             return (null, Bad("LABEL_TEST_KIND", "kind chỉ nhận \"ruler\" (tem thước)."));
         // The pattern also rejects NaN, because NaN fails both comparisons.
         if (t.WidthMm is not (>= 5 and <= 300) || t.HeightMm is not (>= 5 and <= 1000))
@@ -96,7 +96,7 @@ public static class LabelCalibration
             OffsetXmm = t.OffsetXmm, OffsetYmm = t.OffsetYmm,
             ScaleX = t.ScaleX, ScaleY = t.ScaleY,
             Copies = t.Copies, DocumentName = "POS Mobile tem thuoc " + LabelRuler.Title(t.WidthMm, t.HeightMm, t.Dpi),
-            Pages = [System.Convert.ToBase64String(Pbm.Encode(img))],
+            Pages = [Convert.ToBase64String(Pbm.Encode(img))],
         };
         return (req, null);
     }
@@ -110,7 +110,7 @@ public static class LabelCalibration
         // Continuous paper has no gap or mark to find, so autodetect is refused here before any
         // language-specific builder runs.
         if (auto && type == "continuous")
-            throw new System.ArgumentException("Giấy liên tục không có khe/vạch đen để dò.");
+            throw new ArgumentException("Giấy liên tục không có khe/vạch đen để dò.");
         // Language must already be lowercase and trimmed, because matching is exact;
         // BuildCalibrate normalizes it first.
         string text = language switch
@@ -118,7 +118,7 @@ public static class LabelCalibration
             "tspl" => BuildTspl(command, type, widthMm, heightMm, gapMm, gapOffsetMm, auto),
             "zpl" => BuildZpl(command, type, auto),
             "cpcl" => BuildCpcl(command, dpi, heightMm, mediaType, auto),
-            _ => throw new System.ArgumentException("Hiệu chuẩn chỉ hỗ trợ máy in lệnh TSPL, ZPL hoặc CPCL (máy qua driver: dùng công cụ của hãng)."),
+            _ => throw new ArgumentException("Hiệu chuẩn chỉ hỗ trợ máy in lệnh TSPL, ZPL hoặc CPCL (máy qua driver: dùng công cụ của hãng)."),
         };
         return Encoding.ASCII.GetBytes(text);
     }
@@ -187,7 +187,7 @@ public static class LabelCalibration
         {
             cmdBytes = CommandBytes(lang, cmd, c.MediaType, c.Dpi, c.WidthMm, c.HeightMm, c.GapMm, c.GapOffsetMm);
         }
-        catch (System.ArgumentException ex) { return (null, Bad("LABEL_CALIBRATE_UNSUPPORTED", ex.Message)); }
+        catch (ArgumentException ex) { return (null, Bad("LABEL_CALIBRATE_UNSUPPORTED", ex.Message)); }
         var req = new LabelPrintRequest
         {
             IdempotencyKey = string.IsNullOrWhiteSpace(c.IdempotencyKey) ? NewKey("cal") : c.IdempotencyKey,
@@ -195,7 +195,7 @@ public static class LabelCalibration
             WidthDots = LabelTspl.Dots(c.WidthMm ?? 50, c.Dpi), HeightDots = LabelTspl.Dots(c.HeightMm ?? 30, c.Dpi),
             WidthMm = c.WidthMm ?? 50, HeightMm = c.HeightMm ?? 30, GapMm = c.GapMm ?? 2, GapOffsetMm = c.GapOffsetMm,
             MediaType = c.MediaType, Copies = 1, DocumentName = cmd == "feed" ? "POS Mobile day giay" : "POS Mobile do khe",
-            Pages = [System.Convert.ToBase64String(cmdBytes)],
+            Pages = [Convert.ToBase64String(cmdBytes)],
         };
         return (req, null);
     }

@@ -54,12 +54,12 @@ public static class LabelCpcl
     public static byte[] Page(MonoImage m, LabelPrintRequest r, int copies)
     {
         // Checked before any work, so a count outside 1–1024 never reaches the command header.
-        if (copies < 1 || copies > MaxCopies) throw new System.ArgumentException($"CPCL: số bản 1–{MaxCopies}");
+        if (copies < 1 || copies > MaxCopies) throw new ArgumentException($"CPCL: số bản 1–{MaxCopies}");
         int ox = LabelTspl.Dots(r.OffsetXmm ?? 0, r.Dpi), oy = LabelTspl.Dots(r.OffsetYmm ?? 0, r.Dpi);
         var crop = Pbm.Crop(m, -ox, -oy);
         int res = Resolution(r.Dpi);
         string type = (r.MediaType ?? "").ToLowerInvariant();
-        var lines = new System.Collections.Generic.List<string>
+        var lines = new List<string>
         {
             $"! 0 {res} {res} {crop.Height} {copies}",
             $"PAGE-WIDTH {crop.Width}",

@@ -39,7 +39,7 @@ public sealed class LabelPage
 
 public sealed class LabelPageConverter : JsonConverter<LabelPage>
 {
-    public override LabelPage Read(ref Utf8JsonReader reader, System.Type typeToConvert, JsonSerializerOptions options)
+    public override LabelPage Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         switch (reader.TokenType)
         {
@@ -56,9 +56,9 @@ public sealed class LabelPageConverter : JsonConverter<LabelPage>
                         throw new JsonException("Trang không hợp lệ");
                     string? name = reader.GetString();
                     reader.Read();
-                    if (string.Equals(name, "data", System.StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(name, "data", StringComparison.OrdinalIgnoreCase))
                         page.Data = reader.TokenType == JsonTokenType.Null ? null : reader.GetString();
-                    else if (string.Equals(name, "copies", System.StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(name, "copies", StringComparison.OrdinalIgnoreCase))
                     {
                         if (reader.TokenType == JsonTokenType.Null) page.Copies = null;
                         else if (reader.TryGetInt32(out int n)) page.Copies = n;
@@ -124,7 +124,7 @@ public sealed class LabelPrintRequest
     /// <summary>
     /// Pages starts as an empty list, so it is never null even when the JSON leaves it out.
     /// </summary>
-    public System.Collections.Generic.List<LabelPage> Pages { get; set; } = new();
+    public List<LabelPage> Pages { get; set; } = new();
     public int Copies { get; set; } = 1;
     public string? DocumentName { get; set; }
 
@@ -139,7 +139,7 @@ public sealed class LabelJobTag
     /// <summary>
     /// Each inner list holds integers grouped per entry; the shown code does not read this field.
     /// </summary>
-    public System.Collections.Generic.List<System.Collections.Generic.List<int>>? ItemSeqs { get; set; }
+    public List<List<int>>? ItemSeqs { get; set; }
     public string? Origin { get; set; }
 }
 
@@ -153,8 +153,8 @@ public sealed class LabelJobItem
     public string? Error { get; set; }
     public string? Code { get; set; }
     public bool Resumable { get; set; }
-    public System.DateTime? At { get; set; }
-    public System.DateTime? SentAt { get; set; }
+    public DateTime? At { get; set; }
+    public DateTime? SentAt { get; set; }
     public int Copies { get; set; }
     public int Attempts { get; set; }
 }

@@ -11,7 +11,7 @@ namespace PrintAgent;
 public static class LabelRuler
 {
     // Chỉ chữ cần cho nhãn: chữ số + x . m D P I.
-    private static readonly System.Collections.Generic.Dictionary<char, int[]> Glyphs = new()
+    private static readonly Dictionary<char, int[]> Glyphs = new()
     {
         ['0'] = [14, 17, 19, 21, 25, 17, 14], ['1'] = [4, 12, 4, 4, 4, 4, 14],
         ['2'] = [14, 17, 1, 2, 4, 8, 31], ['3'] = [30, 1, 1, 14, 1, 1, 30],
@@ -38,8 +38,8 @@ public static class LabelRuler
         {
             // Clips the rectangle to the canvas, so negative or overhanging coordinates are
             // trimmed and never index outside Data.
-            int x0 = System.Math.Max(0, x), y0 = System.Math.Max(0, y);
-            int x1 = System.Math.Min(W, x + w), y1 = System.Math.Min(H, y + h);
+            int x0 = Math.Max(0, x), y0 = Math.Max(0, y);
+            int x1 = Math.Min(W, x + w), y1 = Math.Min(H, y + h);
             for (int yy = y0; yy < y1; yy++)
                 for (int xx = x0; xx < x1; xx++)
                     Data[yy * Bpr + (xx >> 3)] |= (byte)(0x80 >> (xx & 7));
@@ -71,7 +71,7 @@ public static class LabelRuler
         // 1 mm.
         int len(int k) => k % 10 == 0 ? D(3) : k % 5 == 0 ? D(2) : D(1);
         var c = new Canvas(W, H);
-        int t = System.Math.Max(1, D(0.25)); // khung 0,25 mm
+        int t = Math.Max(1, D(0.25)); // khung 0,25 mm
         c.Fill(0, 0, W, t); c.Fill(0, H - t, W, t); c.Fill(0, 0, t, H); c.Fill(W - t, 0, t, H);
         // Ticks stop before they would reach the right frame line; the vertical loop below stops
         // the same way at the bottom frame.
