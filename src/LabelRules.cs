@@ -150,10 +150,10 @@ public static partial class LabelRules
         }
         for (var i = 0; i < r.Pages.Count; i++)
         {
-            var pgDto = r.Pages[i];
+            var page = r.Pages[i];
             // A page without `copies` skips these checks. A set value uses the same language cap
             // as the job.
-            if (pgDto?.Copies is { } pc)
+            if (page?.Copies is { } pc)
             {
                 if (pc < 1 || pc > maxCopies) return Bad("LABEL_COPIES", $"Trang {i + 1}: số bản 1–{maxCopies}.");
                 if (r.Mode == "raw" && pc != 1) return Bad("LABEL_COPIES", $"Trang {i + 1}: mode raw: số bản đã nằm trong lệnh, copies phải là 1.");
@@ -161,7 +161,7 @@ public static partial class LabelRules
             byte[] raw;
             try
             {
-                var b64 = pgDto?.Data ?? "";
+                var b64 = page?.Data ?? "";
                 // For a data URL, everything up to and including the first comma is dropped. A
                 // `data:` string with no comma is decoded whole.
                 var c = b64.StartsWith("data:", StringComparison.Ordinal) ? b64.IndexOf(',') : -1;
